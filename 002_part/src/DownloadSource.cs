@@ -2,7 +2,7 @@ using System; using System.Collections.Generic; using System.IO; using System.Ne
 
 static class DownloadSource {
     internal const string Server = "https://203.0.113.5:8443";
-    internal const string CertificateSHA256 = "a054f52020b95c5ba1b9870abed39536440e1e1a587fcc466ab5b894c2af9c24";
+    internal static string CertificateSHA256 { get { return EndpointSettings.Current.download_pin; } }
     /// <summary>
     /// Only hashed assets (64 lowercase hex characters plus .gz) or a numbered launcher release
     /// path qualify. A null path is checked as empty and never matches.

@@ -274,7 +274,7 @@ static class PeerWorker
                 ServicePointManager.DefaultConnectionLimit = 16;
                 // The server certificate is accepted only if its hash matches this pinned value;
                 // chain errors are otherwise ignored.
-                ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => cert != null && Program.Hash(cert.GetRawCertData()) == "9afa08f3c2d238e194036da8d09947fc89c05186571e3d21ec196d845ba14e3c";
+                ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => cert != null && Program.Hash(cert.GetRawCertData()) == EndpointSettings.Current.api_pin;
                 using (var game = GameLaunch.AttachPeer(process, config.directory, config.bridge, config.avatar))
                 {
                     var watchdog = Task.Run(async () =>

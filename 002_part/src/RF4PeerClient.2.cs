@@ -161,7 +161,7 @@ internal static class TVLinkClient {
 		if (!File.Exists(executable)) throw new InvalidOperationException("视频链接组件缺失，请重新打开新版测试器");
 		JavaScriptSerializer json = new JavaScriptSerializer();
 		using (Process p = Process.Start(new ProcessStartInfo(executable) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory })) {
-			byte[] request = Encoding.UTF8.GetBytes(json.Serialize(new { url = text, directory, maxBytes, parent = Process.GetCurrentProcess().Id, douyinOnly }) + "\n");
+			byte[] request = Encoding.UTF8.GetBytes(json.Serialize(new { text, directory, max_bytes = maxBytes, parent = Process.GetCurrentProcess().Id, douyin_only = douyinOnly }) + "\n");
 			// Closing stdin signals the helper that the single newline-terminated JSON request is
 			// complete.
 			await p.StandardInput.BaseStream.WriteAsync(request, 0, request.Length); p.StandardInput.Close();

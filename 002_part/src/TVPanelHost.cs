@@ -148,7 +148,7 @@ internal sealed class TVPanel : Form {
         Add(transport, play, "播放", () => c.Send("play"));
         Add(transport, pause, "暂停", () => c.Send("pause"));
         seek.Width = 65; seek.Maximum = 0; transport.Controls.Add(seek);
-        Add(transport, jump, "跳至该秒", () => c.Send("seek", seek: (double)seek.Value));
+        Add(transport, jump, "跳至该秒", () => c.Send("seek", value: (double)seek.Value));
         mute.Text = "仅我静音"; mute.AutoSize = true; mute.Checked = c.Muted;
         mute.CheckedChanged += (s, e) => c.Muted = mute.Checked;
         root.Controls.Add(mute);

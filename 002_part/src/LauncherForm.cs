@@ -1,0 +1,2 @@
+using System.Windows.Forms;
+internal sealed class LauncherForm : Form { internal LauncherForm(bool launchSaved) { } }
