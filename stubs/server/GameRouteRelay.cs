@@ -1,0 +1,3 @@
+static class GameRouteRelay {
+    internal static void Map(WebApplication app, StandIn state) { }
+}

@@ -1,0 +1,3 @@
+static class Jobs {
+    internal static void Map(WebApplication app, StandIn state) { }
+}

@@ -1,0 +1,3 @@
+static class Presence {
+    internal static void Map(WebApplication app, StandIn state) { }
+}

@@ -1,0 +1,3 @@
+static class Television {
+    internal static void Map(WebApplication app, StandIn state) { }
+}

@@ -1,0 +1,3 @@
+static class Voice {
+    internal static void Map(WebApplication app, StandIn state) { }
+}
