@@ -268,8 +268,9 @@ static class PeerWorker
             using (Process parent = Process.GetProcessById(config.parent), process = Process.GetProcessById(config.game))
             {
                 // Start times guard against pid reuse: a different process with the same id
-                // returns 3.
-                if (parent.StartTime.ToUniversalTime().Ticks != config.parent_start || process.StartTime.ToUniversalTime().Ticks != config.game_start) return 3;
+                // returns 3. They are compared to within a second, since Mono derives them from
+                // the clocks at each read and two reads differ by milliseconds.
+                if (Math.Abs(parent.StartTime.ToUniversalTime().Ticks - config.parent_start) >= TimeSpan.TicksPerSecond || Math.Abs(process.StartTime.ToUniversalTime().Ticks - config.game_start) >= TimeSpan.TicksPerSecond) return 3;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 ServicePointManager.DefaultConnectionLimit = 16;
                 // The server certificate is accepted only if its hash matches this pinned value;
