@@ -75,6 +75,7 @@ sealed class Account {
     public string Question;
     public long Gold;
     public DateTime PremiumUntil;
+    public DateTime Created = DateTime.UtcNow;
     /// <summary>Free for each feature's own per-player state (keyed by feature name).</summary>
     public readonly Dictionary<string, object> Extra = new Dictionary<string, object>();
 }
@@ -89,7 +90,7 @@ static class Certificates {
         if (File.Exists(caPfx)) ca = X509CertificateLoader.LoadPkcs12FromFile(caPfx, "", X509KeyStorageFlags.Exportable);
         else {
             using RSA caKey = RSA.Create(2048);
-            var caRequest = new CertificateRequest("CN=RF4 stand-in CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var caRequest = new CertificateRequest("CN=RF4 stand-in CA " + host, caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
             caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
             ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
