@@ -32,9 +32,9 @@ static class ClientRepair {
     // Rejects rooted paths, drive colons, ".." and empty segments. An empty segment comes from
     // "a//b" or a trailing slash.
     if (string.IsNullOrWhiteSpace(relative) || Path.IsPathRooted(relative) || relative.Contains(":") || relative.Split(new[]{'/','\\'}).Any(x=>x==".." || x=="")) throw new InvalidDataException("修复文件路径无效");
-    // The trailing backslash stops a sibling like "C:\Game2" from passing the prefix check for
+    // The trailing separator stops a sibling like "C:\Game2" from passing the prefix check for
     // "C:\Game".
-    var baseRoot=Path.GetFullPath(root).TrimEnd('\\')+"\\"; var path=Path.GetFullPath(Path.Combine(baseRoot,relative));
+    var baseRoot=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar; var path=Path.GetFullPath(Path.Combine(baseRoot,relative));
     if (!path.StartsWith(baseRoot,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("修复文件超出游戏目录");
     return path;
   }
