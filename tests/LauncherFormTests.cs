@@ -23,6 +23,7 @@ public class LauncherFormTests {
             boxes[1].Text = "password-" + name;
             ((Button)Find(form, "注册")).PerformClick();
             Pump(() => form.Controls.OfType<Label>().Any(l => l.Text == "已登录：" + name));
+            Assert.Contains(form.Controls.OfType<Label>(), l => l.Text == "注册成功，已登录");
         }
         using (var form = new LauncherForm(false)) {
             form.Show();
