@@ -1,3 +1,4 @@
+// Stands in for the launcher's server (see Program.cs): register, log in and account security.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

@@ -1,3 +1,4 @@
+// Stands in for the launcher's server (see Program.cs): the update record, assets and releases.
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 

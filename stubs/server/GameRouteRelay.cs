@@ -1,3 +1,4 @@
+// Stands in for the launcher's server (see Program.cs): the game route relay, echoing the game's bytes.
 using Microsoft.AspNetCore.Http.Features;
 
 /// <summary>
