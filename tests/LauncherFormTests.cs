@@ -5,6 +5,9 @@ using System.Windows.Forms;
 using Xunit;
 
 public class LauncherFormTests {
+    // Mono posts WinForms continuations to the thread that made the first control; the test
+    // thread makes it, so a window thread that has ended never owns them.
+    static LauncherFormTests() { WindowsFormsSynchronizationContext.AutoInstall.GetHashCode(); }
     static Control Find(Form form, string text) { return form.Controls.Cast<Control>().First(c => c.Text == text); }
     static void Pump(Func<bool> done) {
         var clock = Stopwatch.StartNew();
