@@ -11,9 +11,6 @@ using System.Windows.Forms;
 using Xunit;
 
 public class TelevisionTests {
-    // Mono posts WinForms continuations to the thread that made the first control; the test
-    // thread makes it, so a window thread that has ended never owns them.
-    static TelevisionTests() { WindowsFormsSynchronizationContext.AutoInstall.GetHashCode(); }
     [Fact]
     public async Task PlaceUploadSelectPlayAndRemoveThroughTheWorkerClient() {
         var user = StandInClient.Register("tv");
