@@ -81,7 +81,10 @@ sealed class Account {
 }
 
 static class Certificates {
-    /// <summary>A CA of the stand-in's own (ca.pem, for the trust store) and a leaf for the host, reused across starts.</summary>
+    /// <summary>
+    /// A CA of the stand-in's own (ca.pem, for the trust store) and a leaf for the host, reused
+    /// across starts. Each CA gets a name of its own: Mono's trust store files CAs by name.
+    /// </summary>
     internal static X509Certificate2 Load(string folder, string host) {
         Directory.CreateDirectory(folder);
         string pfx = Path.Combine(folder, "leaf-" + host + ".pfx"), caPfx = Path.Combine(folder, "ca.pfx");
@@ -90,7 +93,7 @@ static class Certificates {
         if (File.Exists(caPfx)) ca = X509CertificateLoader.LoadPkcs12FromFile(caPfx, "", X509KeyStorageFlags.Exportable);
         else {
             using RSA caKey = RSA.Create(2048);
-            var caRequest = new CertificateRequest("CN=RF4 stand-in CA " + host, caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var caRequest = new CertificateRequest("CN=RF4 stand-in CA " + host + " " + Convert.ToHexString(RandomNumberGenerator.GetBytes(4)), caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
             caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
             ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
