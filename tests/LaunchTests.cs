@@ -42,6 +42,17 @@ public class LaunchTests {
         }
     }
 
+    [Fact]
+    public void AFailedStartIsRecordedWithoutItsMessage() {
+        string missing = Path.Combine(Program.Data, "games", Guid.NewGuid().ToString("N"), "rf4_x64.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(missing));
+        Exception error = Assert.ThrowsAny<Exception>(() => GameLaunch.Start(missing, 0, null, null));
+        var failed = Directory.GetFiles(Path.Combine(Program.Data, "launches"), "session.json", SearchOption.AllDirectories)
+            .Select(File.ReadAllText).Where(text => text.Contains("\"failed\"")).ToArray();
+        Assert.NotEmpty(failed);
+        Assert.DoesNotContain(failed, text => text.Contains(error.Message));
+    }
+
     /// <summary>session.json of this launch once the game has exited.</summary>
     static System.Collections.Generic.Dictionary<string, object> WaitSession(GameLaunch launch) {
         Assert.True(launch.Process.WaitForExit(30000));

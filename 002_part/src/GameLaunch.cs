@@ -56,7 +56,9 @@ internal sealed class GameLaunch : IDisposable {
             if (SharedMemory) launch.PeerMemory = new PeerMemory(launch.BridgeId, launch.Process.Id, true);
             return launch;
         } catch (Exception e) {
-            launch.diagnostics.Failed(e, launch.Process != null && launch.Process.StartTime != default(DateTime) ? launch.Process.Id : 0);
+            int pid = 0;
+            try { if (launch.Process != null) pid = launch.Process.Id; } catch (InvalidOperationException) { }
+            launch.diagnostics.Failed(e, pid);
             launch.Dispose();
             throw;
         }
