@@ -71,17 +71,13 @@ internal sealed class GameLaunch : IDisposable {
         try {
             if (PeerMemory != null) {
                 byte[] self = PeerMemory.ReadSelf(ref selfSequence);
-                if (self != null) scene = Scene(Encoding.UTF8.GetString(self));
+                if (self != null) scene = PresenceClient.Parse(Encoding.UTF8.GetString(self)).scene;
             } else {
                 string path = Path.Combine(PresenceDirectory, "self.txt");
-                if (File.Exists(path)) scene = Scene(File.ReadAllText(path));
+                if (File.Exists(path)) scene = PresenceClient.Parse(File.ReadAllText(path)).scene;
             }
-        } catch (IOException) { }
+        } catch (Exception e) when (e is IOException || e is FormatException) { }
         if (scene != null && scene.StartsWith("level_", StringComparison.Ordinal)) { mapReady = true; diagnostics.Ready(Process.Id); }
-    }
-    private static string Scene(string self) {
-        string[] head = self.Split('\n')[0].Split(' ');
-        return head.Length > 1 ? head[1] : null;
     }
 
     public void Dispose() {

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -96,8 +95,7 @@ internal static class Updater {
     }
     internal static void VerifyDownload(string path, long size, string sha256) {
         if (!File.Exists(path) || new FileInfo(path).Length != size) throw new InvalidDataException("更新文件大小不符");
-        using (FileStream file = File.OpenRead(path)) using (SHA256 sha = SHA256.Create())
-            if (string.Concat(sha.ComputeHash(file).Select(b => b.ToString("x2"))) != sha256) throw new InvalidDataException("更新文件校验失败");
+        if (Program.Hash(File.ReadAllBytes(path)) != sha256) throw new InvalidDataException("更新文件校验失败");
     }
 }
 
