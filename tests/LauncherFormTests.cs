@@ -1,11 +1,14 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
 public class LauncherFormTests {
+    static readonly string Out = Environment.GetEnvironmentVariable("RF4_TEST_OUT");
     static Control Find(Form form, string text) { return form.Controls.Cast<Control>().First(c => c.Text == text); }
     static async Task Until(Form form, string label) {
         for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 20000; await Task.Delay(20))
@@ -35,5 +38,36 @@ public class LauncherFormTests {
             }
         });
         Assert.Null(LauncherState.Load().token);
+    }
+
+    [Fact]
+    public void TheWindowStaysFreeWhileTheGameRunsAndStartsItAgainAfterItExits() {
+        var user = StandInClient.Register("window");
+        new LauncherState { token = Program.Str(user, "token"), username = Program.Str(user, "username"), logon = Program.Str(user, "logon") }.Save();
+        string exe = Path.Combine(Program.Data, "games", Guid.NewGuid().ToString("N"), "rf4_x64.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(exe));
+        File.Copy(Path.Combine(Out, "StandInGame", "rf4_x64.exe"), exe);
+        ClientRepair.Ensure(exe, s => { }, Path.Combine(Out, "Update", "rf4_25034_win64.7z"), false);
+        var running = typeof(LauncherForm).GetField("running", BindingFlags.NonPublic | BindingFlags.Instance);
+        UiThread.Run(async () => {
+            using (var form = new LauncherForm(false)) {
+                form.Show();
+                form.Controls.OfType<TextBox>().ToArray()[2].Text = exe;
+                string first = null;
+                for (int start = 0; start < 2; start++) {
+                    ((Button)Find(form, "启动游戏")).PerformClick();
+                    await Until(form, "游戏已启动");
+                    var launch = (GameLaunch)running.GetValue(form);
+                    Assert.NotEqual(first, launch.PresenceDirectory);
+                    first = launch.PresenceDirectory;
+                    ((Button)Find(form, "启动游戏")).PerformClick();
+                    await Until(form, "游戏已在运行");
+                    ((Button)Find(form, "路径检查")).PerformClick();
+                    await Until(form, "路径检查通过：" + Program.Data);
+                    File.WriteAllText(Path.Combine(launch.PresenceDirectory, "game-exit.txt"), "0");
+                    await Until(form, "游戏已退出");
+                }
+            }
+        });
     }
 }

@@ -70,13 +70,17 @@ internal sealed class LauncherForm : Form {
         button.Click += async (s, e) => await Run(action);
         Controls.Add(button); return button;
     }
-    /// <summary>One action at a time; a failure is shown in the status line and recorded.</summary>
+    /// <summary>One action at a time.</summary>
     async Task Run(Func<Task> action) {
         if (busy) return;
         busy = true;
+        try { await Report(action); }
+        finally { busy = false; }
+    }
+    /// <summary>A failure is shown in the status line and recorded.</summary>
+    async Task Report(Func<Task> action) {
         try { await action(); }
         catch (Exception e) { Diagnostics.Record("登录器操作", e); status.Text = PathAccess.UserMessage(e, "登录器操作"); }
-        finally { busy = false; }
     }
     void Status(string text) { if (InvokeRequired) BeginInvoke((Action)(() => status.Text = text)); else status.Text = text; }
     void ShowAccount() { account.Text = string.IsNullOrEmpty(saved.token) ? "未登录" : "已登录：" + saved.username; if (saved.username != null) user.Text = saved.username; }
@@ -124,14 +128,16 @@ internal sealed class LauncherForm : Form {
 
     async Task Launch() {
         if (string.IsNullOrEmpty(saved.token)) { status.Text = "请先登录账号"; return; }
-        if (running != null && !running.Process.HasExited) { status.Text = "游戏已在运行"; return; }
+        if (running != null) { status.Text = "游戏已在运行"; return; }
         if (!ClientRepair.AssemblyAlreadyChecked(game.Text)) await Check(false);
-        running = GameLaunch.Start(game.Text, CharacterChoices.Id(avatar.SelectedIndex), saved.token, saved.logon);
+        var launch = running = GameLaunch.Start(game.Text, CharacterChoices.Id(avatar.SelectedIndex), saved.token, saved.logon);
         status.Text = "游戏已启动";
-        var launch = running;
-        try { await new PresenceClient(launch, saved.token).Run(); }
-        finally { launch.Dispose(); }
-        status.Text = "游戏已退出";
+        // The session is followed to its end without holding the window's other actions.
+        _ = Report(async () => {
+            try { await new PresenceClient(launch, saved.token).Run(); }
+            finally { launch.Dispose(); running = null; }
+            status.Text = "游戏已退出";
+        });
     }
 
     /// <summary>
