@@ -7,7 +7,7 @@ using Xunit;
 
 public class LaunchTests {
     /// <summary>A game folder holding the game stand-in.</summary>
-    static string GameFolder() {
+    internal static string GameFolder() {
         string folder = Path.Combine(Program.Data, "games", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         File.Copy(Path.Combine(Environment.GetEnvironmentVariable("RF4_TEST_OUT"), "StandInGame", "rf4_x64.exe"), Path.Combine(folder, "rf4_x64.exe"));

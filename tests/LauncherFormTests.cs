@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Xunit;
 
 public class LauncherFormTests {
-    static readonly string Out = Environment.GetEnvironmentVariable("RF4_TEST_OUT");
     static Control Find(Form form, string text) { return form.Controls.Cast<Control>().First(c => c.Text == text); }
     static async Task Until(Form form, string label) {
         for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 20000; await Task.Delay(20))
@@ -44,10 +43,8 @@ public class LauncherFormTests {
     public void TheWindowStaysFreeWhileTheGameRunsAndStartsItAgainAfterItExits() {
         var user = StandInClient.Register("window");
         new LauncherState { token = Program.Str(user, "token"), username = Program.Str(user, "username"), logon = Program.Str(user, "logon") }.Save();
-        string exe = Path.Combine(Program.Data, "games", Guid.NewGuid().ToString("N"), "rf4_x64.exe");
-        Directory.CreateDirectory(Path.GetDirectoryName(exe));
-        File.Copy(Path.Combine(Out, "StandInGame", "rf4_x64.exe"), exe);
-        ClientRepair.Ensure(exe, s => { }, Path.Combine(Out, "Update", "rf4_25034_win64.7z"), false);
+        string exe = LaunchTests.GameFolder();
+        ClientRepair.Ensure(exe, s => { }, Path.Combine(Environment.GetEnvironmentVariable("RF4_TEST_OUT"), "Update", "rf4_25034_win64.7z"), false);
         var running = typeof(LauncherForm).GetField("running", BindingFlags.NonPublic | BindingFlags.Instance);
         UiThread.Run(async () => {
             using (var form = new LauncherForm(false)) {
