@@ -60,6 +60,11 @@ public class RepairDataTests {
         string root = Folder("delta"), stage = Path.Combine(root, "tx", "stage"), work = Path.Combine(root, "tx", "delta-work"), reason;
         RepairFile file = Entry("rf4_x64_Data/globalgamemanagers"); string target = ClientRepair.Safe(stage, file.path), base_ = ClientRepair.Safe(root, file.path);
         Directory.CreateDirectory(Path.GetDirectoryName(target)); PutBase(root);
+        // A first use whose runtime download fails (its cache folder is a file) leaves no runtime
+        // to reuse, so the next use unpacks it again.
+        ClientRepair.DownloadCacheOverride = Path.Combine(root, "cache-file"); File.WriteAllText(ClientRepair.DownloadCacheOverride, "");
+        Assert.ThrowsAny<IOException>(() => DeltaRepair.TryPrepare(root, file, target, stage, s => { }, out reason));
+        ClientRepair.DownloadCacheOverride = Folder("cache");
         Assert.True(DeltaRepair.TryPrepare(root, file, target, stage, s => { }, out reason));
         Assert.True(ClientRepair.Matches(stage, file));
 

@@ -129,9 +129,10 @@ internal static class DeltaRepair
             long required = checked(f.size + 512L * 1024 * 1024);
             if (new DriveInfo(Path.GetPathRoot(stage)).AvailableFreeSpace < required) throw new IOException("应用差分补丁需要约 " + required / 1024 / 1024 + " MB 临时磁盘空间");
             string runtime = Path.Combine(work, "runtime");
-            // The runtime is extracted only on first use and reused after that. The worker scripts
-            // are rewritten from resources on every call.
-            if (!Directory.Exists(runtime)) Extract(catalog.runtime.downloadHash, catalog.runtime.downloadSize, "差分更新组件（首次使用）", runtime, status);
+            // The runtime is extracted only on first use and reused after that. It is unpacked
+            // beside its place and moved in whole, so a failed first use leaves no runtime to
+            // reuse. The worker scripts are rewritten from resources on every call.
+            if (!Directory.Exists(runtime)) { string partial = runtime + ".partial"; if (Directory.Exists(partial)) Directory.Delete(partial, true); Extract(catalog.runtime.downloadHash, catalog.runtime.downloadSize, "差分更新组件（首次使用）", partial, status); Directory.Move(partial, runtime); }
             foreach (string resource in new[] { "delta_worker.py", "bundle_codec.py", "fast_delta.py" }) using (var input = Assembly.GetExecutingAssembly().GetManifestResourceStream("delta.worker." + resource))
             using (var output = File.Create(Path.Combine(runtime, resource))) input.CopyTo(output);
             var delta = Path.Combine(work, d.downloadHash); Extract(d.downloadHash, d.downloadSize, label + " · 差分补丁", delta, status);
