@@ -118,9 +118,33 @@ public class RepairDataTests {
         if (flag == "--delta-tests") { PutBase(Path.Combine(dir, "game")); DeltaRepairTests.Run(args); }
     }
 
+    [Fact]
+    public void SavedDownloadProgressCountsOnlyBytesAlreadyInThePartFile() {
+        string dir = Folder("stalled"), destination = Path.Combine(dir, "asset"), meta = destination + ".part.json";
+        using (var server = Downloads(dir)) {
+            var fixture = Program.Object(File.ReadAllText(Path.Combine(dir, "fixture.json")));
+            var fetch = Task.Run(() => ResumableDownload.Fetch(server.Prefixes.Single() + "stall", destination, Convert.ToInt64(fixture["size"]), Program.Str(fixture, "hash"), "asset", s => { }));
+            // The other three ranges end and save progress while the first holds its first bytes.
+            ResumableDownload.State saved = null; var clock = Stopwatch.StartNew();
+            while (saved == null || saved.Done.Skip(1).Sum() < (12 << 20)) {
+                Assert.True(clock.ElapsedMilliseconds < 15000, "no progress saved");
+                try { saved = Program.Json.Deserialize<ResumableDownload.State>(File.ReadAllText(meta)); } catch (IOException) { }
+                System.Threading.Thread.Sleep(20);
+            }
+            byte[] written = new byte[saved.Done[0]];
+            using (var part = new FileStream(destination + ".part", FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) part.Read(written, 0, written.Length);
+            Stalled.Set(); fetch.Wait();
+            Assert.True(written.Length > 0);
+            Assert.Equal(File.ReadAllBytes(destination).Take(written.Length), written);
+        }
+    }
+
+    static readonly System.Threading.ManualResetEventSlim FirstSent = new System.Threading.ManualResetEventSlim(), Stalled = new System.Threading.ManualResetEventSlim();
+
     /// <summary>
     /// The local server that PerformanceTests' download checks ask for (fixture.json in dir): /asset
-    /// with ranges; /asset?fail ends each reply halfway; /ignore ignores ranges; /corrupt flips a
+    /// with ranges; /asset?fail ends each reply halfway; /stall holds the first range after 4 KiB
+    /// until Stalled is set, and sends the others after those 4 KiB; /ignore ignores ranges; /corrupt flips a
     /// byte; /wrong-range names other bytes; anything else is 404.
     /// </summary>
     static HttpListener Downloads(string dir) {
@@ -133,6 +157,7 @@ public class RepairDataTests {
             while (listener.IsListening) {
                 HttpListenerContext c; try { c = listener.GetContext(); } catch (Exception) { return; }
                 string path = c.Request.Url.AbsolutePath, range = c.Request.Headers["Range"];
+                if (path == "/stall") { var stalled = c; Task.Run(() => Stall(stalled, data)); continue; }
                 if (!new[] { "/asset", "/ignore", "/corrupt", "/wrong-range" }.Contains(path)) { c.Response.StatusCode = 404; c.Response.Close(); continue; }
                 long from = 0, to = data.Length - 1;
                 if (range != null && path != "/ignore") { var r = range.Substring(6).Split('-'); from = long.Parse(r[0]); to = long.Parse(r[1]); c.Response.StatusCode = 206; c.Response.AddHeader("Content-Range", "bytes " + (path == "/wrong-range" ? from + 1 : from) + "-" + to + "/" + data.Length); }
@@ -145,5 +170,15 @@ public class RepairDataTests {
             }
         });
         return listener;
+    }
+    static void Stall(HttpListenerContext c, byte[] data) {
+        var r = c.Request.Headers["Range"].Substring(6).Split('-'); int from = int.Parse(r[0]), to = int.Parse(r[1]);
+        c.Response.StatusCode = 206; c.Response.AddHeader("Content-Range", "bytes " + from + "-" + to + "/" + data.Length); c.Response.ContentLength64 = to - from + 1;
+        int first = from == 0 ? 4096 : 0;
+        try {
+            if (from == 0) { c.Response.OutputStream.Write(data, 0, first); c.Response.OutputStream.Flush(); FirstSent.Set(); Stalled.Wait(); }
+            else { FirstSent.Wait(); System.Threading.Thread.Sleep(300); }
+            c.Response.OutputStream.Write(data, from + first, to - from + 1 - first); c.Response.Close();
+        } catch (Exception) { }
     }
 }

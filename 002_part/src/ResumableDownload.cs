@@ -146,9 +146,11 @@ internal static class ResumableDownload
                                             != "bytes " + position + "-" + end + "/" + size)
                                         throw new InvalidDataException("下载分段范围不匹配");
                                     using (Stream input = response.GetResponseStream())
+                                    // Unbuffered (a buffer of 1), so every byte counted in
+                                    // Done, which any range may save, is already in the file.
                                     using (FileStream output = new FileStream(part,
                                         FileMode.Open, FileAccess.Write, FileShare.ReadWrite,
-                                        1048576))
+                                        1))
                                     {
                                         output.Position = position;
                                         byte[] buffer = new byte[1048576];
@@ -166,9 +168,8 @@ internal static class ResumableDownload
                                                 lock (gate) state.Done[i] += read;
                                                 unsaved += read;
                                                 report();
-                                                // Flushes and saves progress every 8 MiB, and again
-                                                // in finally, so recorded progress never runs ahead
-                                                // of what has been written.
+                                                // Saves progress every 8 MiB, and again in finally;
+                                                // it never runs ahead of what has been written.
                                                 if (unsaved >= 8388608)
                                                 {
                                                     output.Flush();
