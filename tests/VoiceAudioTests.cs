@@ -16,8 +16,11 @@ public class VoiceAudioTests {
         try {
             short[] frame = null;
             using (IVoiceAudio capture = new VoiceAudio(true)) {
-                var clock = Stopwatch.StartNew();
-                while (frame == null && clock.ElapsedMilliseconds < 2000) { frame = capture.Capture(); Thread.Sleep(5); }
+                Func<short[]> next = () => { short[] got = null; var clock = Stopwatch.StartNew(); while (got == null && clock.ElapsedMilliseconds < 2000) { got = capture.Capture(); Thread.Sleep(5); } return got; };
+                frame = next();
+                // Clearing drops what is queued and goes on recording.
+                capture.Clear();
+                Assert.NotNull(next());
             }
             // The device hands back whole 20 ms frames of the input, the latest done one.
             Assert.Contains(Enumerable.Range(0, 10), k => speech.Skip(k * 320).Take(320).SequenceEqual(frame));

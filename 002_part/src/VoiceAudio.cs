@@ -82,7 +82,8 @@ internal sealed class VoiceAudio:IVoiceAudio,IDisposable{
   }
   return false;
  }
- public void Clear(){if(device!=IntPtr.Zero)Check(input?waveInReset(device):waveOutReset(device));}
+ // A reset also stops recording, so capture is started again; Capture requeues the buffers.
+ public void Clear(){if(device!=IntPtr.Zero){Check(input?waveInReset(device):waveOutReset(device));if(input)Check(waveInStart(device));}}
  public void Dispose(){
   if(timer){timeEndPeriod(1);timer=false;}
   if(device==IntPtr.Zero)return;
