@@ -287,7 +287,7 @@ internal sealed class VoiceClient{
             }
             Status(1);
             var attemptAt=clock.ElapsedMilliseconds;
-            String routed=null;
+            String routed=null;var connected=false;
             try{
                 using(var socket=new ClientWebSocket()){
                     socket.Options.Proxy=null; // Do not traverse a system proxy.
@@ -300,7 +300,7 @@ internal sealed class VoiceClient{
                         routed=await EndpointRoutes.Resolve("https://203.0.113.5:8445/launcher/api/voice",8445);
                         // The resolved route keeps its host and path; only the scheme changes to
                         // wss.
-                        await socket.ConnectAsync(new Uri(routed.Replace("https://","wss://")),connect.Token);
+                        await socket.ConnectAsync(new Uri(routed.Replace("https://","wss://")),connect.Token);connected=true;
                     }
                     using(var stop=new CancellationTokenSource()){
                         var send=Session(socket,stop.Token);
@@ -309,8 +309,9 @@ internal sealed class VoiceClient{
                     }
                 }
             }catch(Exception exception){
-                // Do not penalize a route that already connected and was merely recycled by the platform.
-                if(routed!=null && clock.ElapsedMilliseconds-attemptAt<5000)EndpointRoutes.Failure(routed,8445);
+                // A route that did not connect, even when the 5 s limit cancelled it, is penalized. Do
+                // not penalize a route that already connected and was merely recycled by the platform.
+                if(routed!=null && (!connected || clock.ElapsedMilliseconds-attemptAt<5000))EndpointRoutes.Failure(routed,8445);
                 Status(5,exception.GetType().Name+": "+exception.Message);
             }
             if(game.Process.HasExited)break;
