@@ -229,9 +229,9 @@ internal sealed class PeerTransport : IDisposable
                 lastSent = now;
                 Interlocked.Increment(ref SendCount);
             }
-            catch (SocketException) { Timeouts++; }
+            catch (SocketException) { lock (gate) Timeouts++; }
             catch (ObjectDisposedException) { }
-            catch (InvalidDataException) { Timeouts++; }
+            catch (InvalidDataException) { lock (gate) Timeouts++; }
         }
     }
     /// <summary>

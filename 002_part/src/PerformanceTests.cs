@@ -196,7 +196,8 @@ internal static class PerformanceTests
                 cacheHits = FileDigestCache.Hits,
                 result = firstMismatches.Select(x => x.path).ToArray(),
                 secondCount = secondMismatches.Count,
-                success = true
+                success = firstMismatches.Count == 0 && secondMismatches.Count == 0
+                    && FileDigestCache.BytesHashed == 0
             }));
             // The second pass must find everything in the cache and hash zero bytes.
             Check(firstMismatches.Count == 0 && secondMismatches.Count == 0

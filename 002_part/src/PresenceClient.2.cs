@@ -219,9 +219,10 @@ static class PeerWorker
             }))
             {
                 // The configuration, including the token, goes over stdin rather than the command
-                // line.
-                worker.StandardInput.WriteLine(Program.Json.Serialize(config));
-                worker.StandardInput.Flush();
+                // line. A worker that has already died breaks the pipe; it is counted as a failure
+                // below.
+                try { worker.StandardInput.WriteLine(Program.Json.Serialize(config)); worker.StandardInput.Flush(); }
+                catch (IOException) { }
                 var started = Stopwatch.StartNew();
                 try
                 {
