@@ -264,7 +264,9 @@ internal static class TVLinkImporter
                 // doesn't delete a finished download.
                 temp = null;
             }
-            catch (OperationCanceledException)
+            // A cancel aborts a pending request, which surfaces as a WebException; it is still a
+            // cancelled import.
+            catch (Exception e) when (e is OperationCanceledException || cancel.IsCancellationRequested)
             {
                 Result = new TVImportOutput { error = "已取消导入，当前播放不变" };
             }
