@@ -15,8 +15,9 @@ internal sealed class GameLaunch : IDisposable {
     internal int AvatarId { get; private set; }
     private LaunchDiagnostics diagnostics;
     private GameRoute route;
-    private bool mapReady;
+    private bool mapReady, exitRecorded;
     private long selfSequence;
+    private readonly object exitGate = new object();
 
     /// <summary>
     /// Named mappings shared across processes exist only on Windows; elsewhere the presence files
@@ -51,7 +52,7 @@ internal sealed class GameLaunch : IDisposable {
             start.EnvironmentVariables["RF4_PRESENCE_DIR"] = launch.PresenceDirectory;
             start.EnvironmentVariables["RF4_BRIDGE_ID"] = launch.BridgeId;
             launch.Process = new Process { StartInfo = start, EnableRaisingEvents = true };
-            launch.Process.Exited += delegate { launch.diagnostics.Exited(launch.Process.Id, launch.Process.ExitCode); };
+            launch.Process.Exited += delegate { launch.RecordExit(); };
             launch.Process.Start();
             if (SharedMemory) launch.PeerMemory = new PeerMemory(launch.BridgeId, launch.Process.Id, true);
             return launch;
@@ -80,10 +81,18 @@ internal sealed class GameLaunch : IDisposable {
         if (scene != null && scene.StartsWith("level_", StringComparison.Ordinal)) { mapReady = true; diagnostics.Ready(Process.Id); }
     }
 
+    /// <summary>
+    /// Records the exit once, from the Exited event or from Dispose, whichever comes first, so the
+    /// event never reads a process that Dispose has released.
+    /// </summary>
+    private void RecordExit() { lock (exitGate) { if (exitRecorded) return; exitRecorded = true; diagnostics.Exited(Process.Id, Process.ExitCode); } }
+
     public void Dispose() {
         if (route != null) route.Dispose();
         if (PeerMemory != null) PeerMemory.Dispose();
-        if (Process != null) Process.Dispose();
+        if (Process == null) return;
+        try { if (diagnostics != null && Process.HasExited) RecordExit(); } catch (InvalidOperationException) { }
+        lock (exitGate) { exitRecorded = true; Process.Dispose(); }
     }
 }
 
