@@ -185,10 +185,10 @@ public class PresenceTests {
         File.WriteAllText(Path.Combine(dir, "peer-net-active.txt"), "1");
         File.WriteAllText(Path.Combine(behind.PresenceDirectory, "peer-net-cursor.txt"), "999999999");
         var stop = new CancellationTokenSource();
-        // As the mod and the other player would: status proof, presence in one scene, sharing.
+        // As the mod and the other player would: status proof (written whole), presence in one scene, sharing.
         Task mod = Task.Run(async () => {
             while (!stop.IsCancellationRequested) {
-                foreach (var d in new[] { dir, behind.PresenceDirectory }) File.WriteAllText(Path.Combine(d, "presence-controls-status.txt"), "hud_enabled=1 sync=1");
+                foreach (var d in new[] { dir, behind.PresenceDirectory }) PresenceWire.SaveBytes(Path.Combine(d, "presence-controls-status.txt"), Encoding.ASCII.GetBytes("hud_enabled=1 sync=1"));
                 foreach (var u in new[] { s, t })
                     await PresenceWire.Request(Program.Json.Serialize(new PresenceDeltaRequest { instance = "i", seq = DateTime.UtcNow.Ticks, scene = scene, p = new[] { 0f, 0f, 0f }, q = new[] { 0f, 0f, 0f, 1f }, action = "fishing", bones = new PresenceBone[0], known = new PresenceKnown[0] }), Program.Str(u, "token"));
                 await Api.Request("/launcher/api/peer-net?after=0&active=0", "PUT", Program.Json.Serialize(new af<bool, long>(true, DateTime.UtcNow.Ticks)), Program.Str(s, "token"), null, false);
