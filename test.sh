@@ -14,8 +14,11 @@ start_server "$out" "$host" "$XDG_DATA_HOME/RF4Launcher/endpoints.json"
 trap 'kill $server_pid 2>/dev/null || true' EXIT
 export RF4_TEST_OUT="$out" RF4_HOST="$host"
 set +e
-xvfb-run -a -s "-screen 0 1280x800x24" mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
-    "$out/RF4Tests/RF4Tests.dll" -noshadow -parallel none -xml "$out/test-results.xml"
+# The runner sits beside the tests and keeps them in its own domain: Mono can hang unloading a second one.
+runner=$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472
+cp "$runner"/xunit.console.exe* "$runner"/xunit.runner.*.dll "$out/RF4Tests/"
+xvfb-run -a -s "-screen 0 1280x800x24" mono "$out/RF4Tests/xunit.console.exe" \
+    "$out/RF4Tests/RF4Tests.dll" -noshadow -appdomains denied -parallel none -xml "$out/test-results.xml"
 code=$?
 set -e
 python3 - "$out/test-results.xml" <<'PY'
