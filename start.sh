@@ -6,7 +6,7 @@ set -euo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
 out=$root/out
 source "$root/env.sh"
-for project in stubs/server/StandInServer.csproj stubs/game/StandInGame.csproj 002_part/RF4Launcher.csproj; do
+for project in stubs/server/StandInServer.csproj stubs/game/StandInGame.csproj RF4Launcher/RF4Launcher.csproj; do
     dotnet build "$root/$project" -nologo -v q >"$out/build.log" || { cat "$out/build.log"; exit 1; }
 done
 mkdir -p "$out/game"; [ -f "$out/game/rf4_x64.exe" ] || cp "$out/StandInGame/rf4_x64.exe" "$out/game/"

@@ -24,7 +24,7 @@ import zipfile
 
 here = os.path.dirname(os.path.abspath(__file__))
 repo = os.path.dirname(os.path.dirname(here))
-res = os.path.join(repo, "002_part", "res")
+res = os.path.join(repo, "RF4Launcher", "res")
 out = os.path.abspath(sys.argv[1])
 os.makedirs(os.path.join(out, "assets"), exist_ok=True)
 
