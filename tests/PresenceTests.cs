@@ -191,7 +191,7 @@ public class PresenceTests {
                 foreach (var d in new[] { dir, behind.PresenceDirectory }) PresenceWire.SaveBytes(Path.Combine(d, "presence-controls-status.txt"), Encoding.ASCII.GetBytes("hud_enabled=1 sync=1"));
                 foreach (var u in new[] { s, t })
                     await PresenceWire.Request(Program.Json.Serialize(new PresenceDeltaRequest { instance = "i", seq = DateTime.UtcNow.Ticks, scene = scene, p = new[] { 0f, 0f, 0f }, q = new[] { 0f, 0f, 0f, 1f }, action = "fishing", bones = new PresenceBone[0], known = new PresenceKnown[0] }), Program.Str(u, "token"));
-                await Api.Request("/launcher/api/peer-net?after=0&active=0", "PUT", Program.Json.Serialize(new af<bool, long>(true, DateTime.UtcNow.Ticks)), Program.Str(s, "token"), null, false);
+                await Api.Request("/launcher/api/peer-net?after=0&active=0", "PUT", Program.Json.Serialize(new { sharing = true, at = DateTime.UtcNow.Ticks }), Program.Str(s, "token"), null, false);
                 await Task.Delay(300);
             }
         });
@@ -213,7 +213,7 @@ public class PresenceTests {
             // A fish another player took first is gone: the take is final with the server's error.
             string other = Guid.NewGuid().ToString("N");
             StandInClient.Operator("fish", new { username = Program.Str(s, "username"), rod, guid = other, name = "草鱼", weight_g = 900 });
-            Api.Request("/launcher/api/peer-net", "POST", Program.Json.Serialize(new ag<long, string, string>(uidS, rod, other)), Program.Str(StandInClient.Register("fu"), "token"), null, false).GetAwaiter().GetResult();
+            Api.Request("/launcher/api/peer-net", "POST", Program.Json.Serialize(new { source = uidS, rod, guid = other }), Program.Str(StandInClient.Register("fu"), "token"), null, false).GetAwaiter().GetResult();
             File.WriteAllText(Path.Combine(dir, "peer-net-request.txt"), "2 " + uidS + " " + rod + " " + other);
             Assert.True(SpinWait.SpinUntil(() => file("result") == "2\n这条鱼已经不在了", 10000), "409 not final");
         } finally {

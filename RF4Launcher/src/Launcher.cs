@@ -104,19 +104,3 @@ internal interface IVoiceAudio : IDisposable {
     bool Play(short[] pcm);
     void Clear();
 }
-
-/// <summary>Nearby-titles request: the instance, the scene and the uids asked about.</summary>
-internal sealed class j<A, B, C> {
-    public A instance { get; set; } public B scene { get; set; } public C uids { get; set; }
-    internal j(A instance, B scene, C uids) { this.instance = instance; this.scene = scene; this.uids = uids; }
-}
-/// <summary>Peer-net put: whether fish are shared, and when.</summary>
-internal sealed class af<A, B> {
-    public A sharing { get; set; } public B at { get; set; }
-    internal af(A sharing, B at) { this.sharing = sharing; this.at = at; }
-}
-/// <summary>Peer-net post: the source player, rod and fish guid to take.</summary>
-internal sealed class ag<A, B, C> {
-    public A source { get; set; } public B rod { get; set; } public C guid { get; set; }
-    internal ag(A source, B rod, C guid) { this.source = source; this.rod = rod; this.guid = guid; }
-}

@@ -115,7 +115,7 @@ internal sealed class PeerNetClient {
             bool active = sharing && Read(PathFor("active")).Trim() == "1";
             try {
                 var q = "/launcher/api/peer-net?after=" + cursor + "&active=" + (active ? "1" : "0");
-                var raw = await Api.Request(q, "PUT", Program.Json.Serialize(new af<bool, long>(sharing, System.DateTime.UtcNow.Ticks)), token, null, false);
+                var raw = await Api.Request(q, "PUT", Program.Json.Serialize(new { sharing, at = System.DateTime.UtcNow.Ticks }), token, null, false);
                 var r = Program.Json.Deserialize<PeerNetReply>(raw);
                 // A cursor that moves backwards is an error. The stored cursor is left unchanged.
                 if (r == null || r.cursor < cursor) {
@@ -155,7 +155,7 @@ internal sealed class PeerNetClient {
                         throw new System.IO.InvalidDataException("抄鱼请求格式无效");
                     }
                     try {
-                        var raw2 = await Api.Request("/launcher/api/peer-net", "POST", Program.Json.Serialize(new ag<long, string, string>(source, p[2], p[3])), token, null, true);
+                        var raw2 = await Api.Request("/launcher/api/peer-net", "POST", Program.Json.Serialize(new { source, rod = p[2], guid = p[3] }), token, null, true);
                         var receipt = Program.Json.Deserialize<PeerNetReceipt>(raw2);
                         if (!Matches(receipt, r.uid, pending2)) {
                             // A mismatch leaves the request pending, and a later event batch may
