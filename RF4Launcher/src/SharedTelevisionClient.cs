@@ -391,7 +391,7 @@ sealed class SharedTelevisionClient
     {
         panel = new TVPanelHost(this, alive); panel.Start();
         var downloads = DownloadLoop();
-        object fatal = null;
+        Exception fatal = null;
         try
         {
             while (alive())
@@ -419,11 +419,11 @@ sealed class SharedTelevisionClient
                     var sent = Stopwatch.StartNew();
                     var map = await Request(q).ConfigureAwait(false);
                     Validate(map, scene);
-                    var now = Pose();
+                    var poseAfter = Pose();
                     // The pose is read again after the request, because the player may have
                     // changed maps or paused sync while it was in flight. A reply for the old map
                     // must not be written to tv-state.txt.
-                    if (now == null || !now.sync || now.scene != q.scene) { Clear("地图已切换"); continue; }
+                    if (poseAfter == null || !poseAfter.sync || poseAfter.scene != q.scene) { Clear("地图已切换"); continue; }
                     // The server's timeline is roughly half a round trip old when it arrives, so
                     // playing positions are moved forward by that much. The shift is capped at 0.5
                     // s, so a 3 s round trip adds 0.5 s, not 1.5 s.
@@ -469,7 +469,7 @@ sealed class SharedTelevisionClient
         }
         // Rethrowing through ExceptionDispatchInfo keeps the original stack trace. This happens
         // only after the finally block has cleaned up.
-        if (fatal != null) ExceptionDispatchInfo.Capture((Exception)fatal).Throw();
+        if (fatal != null) ExceptionDispatchInfo.Capture(fatal).Throw();
     }
 
 

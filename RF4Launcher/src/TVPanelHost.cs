@@ -83,7 +83,7 @@ internal sealed class TVPanel : Form {
     private readonly Button upload = new Button();
     private readonly Button import = new Button();
     private readonly TextBox share = new TextBox();
-    private string open = "";
+    private string openRequest = "";
     private string showRequest = "";
     private string libraryKey = "";
     private bool busy;
@@ -162,7 +162,7 @@ internal sealed class TVPanel : Form {
         // Reading the marker now means content already present at startup does not toggle the
         // panel. Only a new, non-empty value counts.
         string marker = Path.Combine(c.DirectoryPath, "tv-panel-open.txt");
-        open = SharedTelevisionClient.Read(marker);
+        openRequest = SharedTelevisionClient.Read(marker);
         string showMarker = Path.Combine(c.DirectoryPath, "tv-panel-show.txt");
         // The panel polls every 100 ms on the UI thread. When alive() turns false it stops polling
         // and ends the loop.
@@ -170,8 +170,8 @@ internal sealed class TVPanel : Form {
         timer.Tick += (s, e) => {
             if (!alive()) { timer.Stop(); Context.ExitThread(); return; }
             string next = SharedTelevisionClient.Read(marker);
-            if (next != "" && next != open) {
-                open = next;
+            if (next != "" && next != openRequest) {
+                openRequest = next;
                 // The open marker toggles visibility. The show marker below only ever shows the
                 // panel.
                 if (Visible) Hide(); else { Show(); Activate(); }
@@ -185,8 +185,7 @@ internal sealed class TVPanel : Form {
             if (Visible) {
                 RefreshPanel();
                 // The preview is suppressed while a button action is running.
-                bool wanted = preview.Checked && !busy;
-                c.Preview(wanted);
+                c.Preview(preview.Checked && !busy);
             }
         };
         timer.Start();

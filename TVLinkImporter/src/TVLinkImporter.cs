@@ -180,9 +180,9 @@ internal static class TVLinkImporter
                             // Responses only count while the page is the official player at
                             // open.douyin.com/player/video, so media fetched by other Douyin pages
                             // is ignored.
-                            Uri host;
-                            if (!Uri.TryCreate(web.CoreWebView2.Source, UriKind.Absolute, out host) ||
-                                host.Host != "open.douyin.com" || host.AbsolutePath != "/player/video")
+                            Uri page;
+                            if (!Uri.TryCreate(web.CoreWebView2.Source, UriKind.Absolute, out page) ||
+                                page.Host != "open.douyin.com" || page.AbsolutePath != "/player/video")
                                 return;
                             Uri media;
                             if (!Uri.TryCreate(e.Request.Uri, UriKind.Absolute, out media) || !TVLinkPolicy.DouyinMedia(media))
