@@ -81,10 +81,10 @@ static class ClientRepair {
         // Only downloads are counted, giving suffixes like " · 3/7"; embedded resources get none.
         int done=0; int downloads=bad.Count(x=>!string.IsNullOrEmpty(x.resource)&&x.resource.StartsWith("download:",StringComparison.Ordinal));
         foreach(var item in bad.Where(x=>!string.IsNullOrEmpty(x.resource))) {
-          bool bounded=item.resource.StartsWith("download:",StringComparison.Ordinal);
-          var suffix=bounded?" · "+ ++done + "/" + downloads:"";
+          bool isDownload=item.resource.StartsWith("download:",StringComparison.Ordinal);
+          var suffix=isDownload?" · "+ ++done + "/" + downloads:"";
           var target=Safe(stage,item.path); Directory.CreateDirectory(Path.GetDirectoryName(target));
-          if(bounded) {
+          if(isDownload) {
             string deltaFailure;
             // Order: reuse an earlier staged result, then a delta. Only if both fail is the full
             // package fetched, and the reason is appended to the status.
@@ -247,8 +247,8 @@ static class ClientRepair {
     try{
       prepare(stage);
       // Each staged file must have the exact size and digest before anything under root moves. Its
-      // handle stays open with FileShare.Delete, so the file can still be moved, and line 245 can
-      // prove the installed file is this same verified file.
+      // handle stays open with FileShare.Delete, so the file can still be moved, and the identity check after
+      // the moves can prove the installed file is this same verified file.
       foreach(var f in files){NoLinks(stage,f.path);var guard=new FileStream(Safe(stage,f.path),FileMode.Open,FileAccess.Read,FileShare.Read|FileShare.Delete);guards.Add(f.path,guard);var expected=string.IsNullOrEmpty(f.sha256)?f.sha1:f.sha256;if(guard.Length!=f.size||FileDigestCache.Digest(guard,Safe(stage,f.path),!string.IsNullOrEmpty(f.sha256),false,t=>status("校验合成文件 · "+ResourceName(f)+" · "+t))!=expected)throw new InvalidDataException("修复文件校验失败："+f.path);}
       var detach=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       foreach(var f in files){
@@ -263,8 +263,8 @@ static class ClientRepair {
         var clone=Safe(Path.Combine(tx,"detached"),dir);CloneDirectory(Safe(root,dir),clone);
         foreach(var f in files.Where(f=>f.path.StartsWith(dir+"/",StringComparison.OrdinalIgnoreCase))){
           var dst=Safe(clone,f.path.Substring(dir.Length+1));Directory.CreateDirectory(Path.GetDirectoryName(dst));
-          // The staged file leaves the stage here, so its guard is dropped. Line 241 then verifies
-          // it by hashing instead of by identity.
+          // The staged file leaves the stage here, so its guard is dropped. After the moves it is
+          // verified by hashing instead of by identity.
           if(File.Exists(dst))File.Delete(dst);File.Move(Safe(stage,f.path),dst);guards[f.path].Dispose();guards.Remove(f.path);
         }
       }
@@ -279,9 +279,9 @@ static class ClientRepair {
       NotRunning(root);journal.state="applying";Program.Save(journalPath,Program.Json.Serialize(journal));
       int applied=0;
       foreach(var rel in targets){
-        var dst=Safe(root,rel);var save=Safe(backup,rel);bool existed=Exists(dst),dir=Directory.Exists(dst);
-        journal.moves.Add(new RepairMove{path=rel,existed=existed,directory=dir});Program.Save(journalPath,Program.Json.Serialize(journal));
-        if(existed){Directory.CreateDirectory(Path.GetDirectoryName(save));Move(dst,save,dir);}
+        var dst=Safe(root,rel);var save=Safe(backup,rel);bool existed=Exists(dst),isDirectory=Directory.Exists(dst);
+        journal.moves.Add(new RepairMove{path=rel,existed=existed,directory=isDirectory});Program.Save(journalPath,Program.Json.Serialize(journal));
+        if(existed){Directory.CreateDirectory(Path.GetDirectoryName(save));Move(dst,save,isDirectory);}
         // Extras are only moved to backup, with nothing put in their place; this is how they are
         // removed.
         if(!extras.Contains(rel,StringComparer.OrdinalIgnoreCase)){var source=detach.Contains(rel)?Safe(Path.Combine(tx,"detached"),rel):Safe(stage,rel);Directory.CreateDirectory(Path.GetDirectoryName(dst));Move(source,dst,Directory.Exists(source));}

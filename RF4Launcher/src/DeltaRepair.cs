@@ -50,7 +50,7 @@ internal static class DeltaRepair
         using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("delta.catalog"))
         using (var r = new StreamReader(s)) return Program.Json.Deserialize<DeltaCatalog>(r.ReadToEnd());
     }
-    private static bool Digest(string s) { return System.Text.RegularExpressions.Regex.IsMatch(s ?? "", "^[a-f0-9]{64}$"); }
+    private static bool IsDigest(string s) { return System.Text.RegularExpressions.Regex.IsMatch(s ?? "", "^[a-f0-9]{64}$"); }
     /// <summary>
     /// Picks a patch only when its path, target hash, target size and recorded base hash all match.
     /// Ties go to the smallest download; null means the caller falls back to a full download.
@@ -66,7 +66,7 @@ internal static class DeltaRepair
     {
         // Digests must be exactly 64 lowercase hex characters. Downloads are capped at 512 MB and
         // raw size at 8 GB, and every size must be positive.
-        if (!Digest(d.baseHash) || !Digest(d.targetHash) || !Digest(d.downloadHash) || d.downloadSize <= 0 || d.downloadSize > 512L * 1024 * 1024
+        if (!IsDigest(d.baseHash) || !IsDigest(d.targetHash) || !IsDigest(d.downloadHash) || d.downloadSize <= 0 || d.downloadSize > 512L * 1024 * 1024
             || d.rawSize <= 0 || d.rawSize > 8L * 1024 * 1024 * 1024 || d.targetSize <= 0) throw new InvalidDataException("差分参数无效");
     }
     /// <summary>
@@ -112,17 +112,17 @@ internal static class DeltaRepair
     {
         fallback = "";
         var catalog = Catalog();
-        string n = ClientRepair.Safe(root, f.path), label = ClientRepair.ResourceName(f);
-        if (!File.Exists(n)) { fallback = "本地文件缺失"; status("完整下载 · " + label + "：" + fallback); return false; }
+        string basePath = ClientRepair.Safe(root, f.path), label = ClientRepair.ResourceName(f);
+        if (!File.Exists(basePath)) { fallback = "本地文件缺失"; status("完整下载 · " + label + "：" + fallback); return false; }
         // The base is held open with read-only sharing, so it cannot be changed between hashing
         // and patching.
-        using (var verifiedBase = new FileStream(n, FileMode.Open, FileAccess.Read, FileShare.Read))
+        using (var verifiedBase = new FileStream(basePath, FileMode.Open, FileAccess.Read, FileShare.Read))
         {
-            string actual = FileDigestCache.Digest(verifiedBase, n, true, false, s => status("校验补丁基础 · " + label + " · " + s));
+            string actual = FileDigestCache.Digest(verifiedBase, basePath, true, false, s => status("校验补丁基础 · " + label + " · " + s));
             var d = Select(catalog, f, actual);
             if (d == null) { fallback = "旧资源损坏或没有匹配此版本的补丁"; status("完整下载 · " + label + "：" + fallback); return false; }
             Validate(d);
-            if (!Digest(catalog.runtime.downloadHash) || catalog.runtime.downloadSize <= 0 || catalog.runtime.downloadSize > 64L * 1024 * 1024) throw new InvalidDataException("补丁运行组件无效");
+            if (!IsDigest(catalog.runtime.downloadHash) || catalog.runtime.downloadSize <= 0 || catalog.runtime.downloadSize > 64L * 1024 * 1024) throw new InvalidDataException("补丁运行组件无效");
             string work = Path.Combine(Path.GetDirectoryName(stage), "delta-work"); Directory.CreateDirectory(work);
             // Requires the target size plus 512 MB of headroom; for example, a 100 MB file needs
             // about 612 MB free. checked() makes a huge size throw instead of wrapping around.
@@ -137,7 +137,7 @@ internal static class DeltaRepair
             using (var output = File.Create(Path.Combine(runtime, resource))) input.CopyTo(output);
             var delta = Path.Combine(work, d.downloadHash); Extract(d.downloadHash, d.downloadSize, label + " · 差分补丁", delta, status);
             string job = Path.Combine(work, d.downloadHash + ".job.json");
-            Program.Save(job, Program.Json.Serialize(new { baseFile = n, output = target, package = delta, work = Path.Combine(work, d.downloadHash + "-work"), verifyEach = true }));
+            Program.Save(job, Program.Json.Serialize(new { baseFile = basePath, output = target, package = delta, work = Path.Combine(work, d.downloadHash + "-work"), verifyEach = true }));
             var start = new ProcessStartInfo(Path.Combine(runtime, "python.exe"), "-B -X utf8 " + Program.Quote(Path.Combine(runtime, "delta_worker.py")) + " " + Program.Quote(job)) {
                 UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8, WorkingDirectory = runtime

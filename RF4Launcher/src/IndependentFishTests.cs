@@ -25,8 +25,8 @@ internal static class IndependentFishTests {
         ClientRepair.Apply(fixture, mismatches, new string[0], stage => {
             string target = ClientRepair.Safe(stage, asset.path); Directory.CreateDirectory(Path.GetDirectoryName(target));
             using (var source = ClientRepair.OpenResource(asset, log))
-            using (var deflate = new GZipStream(source, CompressionMode.Decompress))
-            using (var output = File.Create(target)) deflate.CopyTo(output);
+            using (var gzip = new GZipStream(source, CompressionMode.Decompress))
+            using (var output = File.Create(target)) gzip.CopyTo(output);
         }, log);
         if (!ClientRepair.Matches(fixture, asset) || ClientRepair.FindMismatches(fixture, limited, false, log).Count != 0)
             throw new Exception("repeat downloads or wrong hash");

@@ -113,7 +113,7 @@ static class PathAccess {
     internal static string UserMessage(Exception error, string stage) {
         // Any PathAccessError in the inner-exception chain already names the exact path, so its
         // message takes precedence.
-        for (Exception item = error; item != null; item = item.InnerException) if (item is PathAccessError) return ((PathAccessError)item).Message;
+        for (Exception item = error; item != null; item = item.InnerException) if (item is PathAccessError) return item.Message;
         // Access failures without a path fall back to naming the stage and the diagnostics log
         // location.
         if (IsAccessFailure(error)) return "在“" + stage + "”时系统拒绝访问或文件被占用。请打开“游戏与更新 → 路径检查”，查看具体路径。\r\n诊断日志：" + Path.Combine(Program.Data, "launcher-diagnostics.log");
