@@ -20,8 +20,8 @@ internal sealed class NearbyBoatClient {
 			// Outside the sea area nothing is sent; the loop polls the scene every 250 ms.
 			if (activeScene != Sea) { await Task.Delay(250); continue; }
 			try {
-				var boat = new { instance, scene = Sea, boat = ReadLocalBoat(game.PresenceDirectory, Sea) };
-				NearbyBoatReply reply = Program.Json.Deserialize<NearbyBoatReply>(await Request(Program.Json.Serialize(boat)));
+				var payload = new { instance, scene = Sea, boat = ReadLocalBoat(game.PresenceDirectory, Sea) };
+				NearbyBoatReply reply = Program.Json.Deserialize<NearbyBoatReply>(await Request(Program.Json.Serialize(payload)));
 				if (reply == null || reply.uid <= 0) throw new InvalidDataException("小船同步身份无效");
 				// The scene is checked again after the request because it may have changed while
 				// awaiting; seq rises only when a list is written.
@@ -59,10 +59,10 @@ internal sealed class NearbyBoatClient {
 		// by single spaces.
 		string[] parts = ReadInput(path).Trim().Split(' '); if (parts.Length != 9 || parts[0] != scene || !Regex.IsMatch(parts[1], @"^[a-zA-Z0-9_.-]{1,80}$")) return null;
 		float[] values = new float[7]; for (int i = 0; i < values.Length; i++) if (!float.TryParse(parts[i + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out values[i]) || float.IsNaN(values[i]) || float.IsInfinity(values[i])) return null;
-		float[] p = values.Take(3).ToArray(), q = values.Skip(3).ToArray(); float rotation = q.Sum(x => x * x);
+		float[] p = values.Take(3).ToArray(), q = values.Skip(3).ToArray(); float lengthSquared = q.Sum(x => x * x);
 		// The quaternion's squared length must lie strictly between 0.8 and 1.2, for example 0.5
 		// on all four parts sums to 1.0.
-		if (p.Any(x => Math.Abs(x) > 100000) || q.Any(x => Math.Abs(x) > 1.01f) || rotation <= .8f || rotation >= 1.2f) return null;
+		if (p.Any(x => Math.Abs(x) > 100000) || q.Any(x => Math.Abs(x) > 1.01f) || lengthSquared <= .8f || lengthSquared >= 1.2f) return null;
 		return new PresenceBoat { model = parts[1], p = p, q = q };
 	}
 	internal void SaveNearbyBoats(NearbyBoatReply reply, string scene) {

@@ -90,7 +90,7 @@ internal static class PeerDatagram {
         }
     }
     internal static bool Verify(byte[] p, byte[] id, byte[] key) {
-        if (p.Length < Header || p.Length > 1200
+        if (p.Length < Header || p.Length > Header + Part
             || System.Text.Encoding.ASCII.GetString(p, 0, 4) != "RFU1"
             || BitConverter.ToUInt16(p, 44) != p.Length - Header
             || p[5] != 0 || p[6] != 0 || p[7] != 0 || p[46] != 0 || p[47] != 0) return false;
@@ -108,12 +108,12 @@ internal sealed class PeerAssembly {
     internal ulong seq; internal long stamp; private byte[][] parts; private int size;
     internal byte[] Add(byte[] p) {
         int at = BitConverter.ToUInt16(p, 40), total = BitConverter.ToUInt16(p, 42);
-        ulong id = BitConverter.ToUInt64(p, 24);
-        if (total < 1 || total > PeerDatagram.MaxParts || at >= total || id == 0) throw new InvalidDataException("UDP 分片错误");
+        ulong sequence = BitConverter.ToUInt64(p, 24);
+        if (total < 1 || total > PeerDatagram.MaxParts || at >= total || sequence == 0) throw new InvalidDataException("UDP 分片错误");
         // Parts from an older sequence are dropped; a newer sequence discards any partly assembled
         // message.
-        if (id < seq) return null;
-        if (id > seq || parts == null) { seq = id; parts = new byte[total][]; size = 0;
+        if (sequence < seq) return null;
+        if (sequence > seq || parts == null) { seq = sequence; parts = new byte[total][]; size = 0;
             stamp = System.Diagnostics.Stopwatch.GetTimestamp(); }
         // A part that gives a different count for the same sequence throws rather than overwriting
         // the buffer.

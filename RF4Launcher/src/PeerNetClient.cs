@@ -23,7 +23,7 @@ internal sealed class PeerNetClient {
     /// </summary>
     private static bool GuidOK(string v) {
         if (v != null && v.Length == 32) {
-            return System.Linq.Enumerable.All(v, c => c >= '0' && c <= '9' || c >= 'a' && !(c > 'f'));
+            return v.All(c => c >= '0' && c <= '9' || c >= 'a' && c <= 'f');
         }
         return false;
     }
@@ -129,42 +129,42 @@ internal sealed class PeerNetClient {
                     Event(e, r.uid);
                 }
                 Program.Save(PathFor("removed"), string.Join("\n", removed));
-                if (pending.Length > 0 && pending != completed && System.Linq.Enumerable.Any(ev, e => Matches(e, r.uid, pending))) {
+                if (pending.Length > 0 && pending != completed && ev.Any(e => Matches(e, r.uid, pending))) {
                     Complete(pending, "抄鱼成功，已进入你的鱼护。");
                 }
                 // The cursor is saved only after removed and completed are written. A failure
                 // before this point replays the same events on the next poll.
                 Program.Save(PathFor("cursor"), r.cursor.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 cursor = r.cursor;
-                var all = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(r.targets ?? new PeerNetTarget[0],
-                    t => GuidOK(t.guid) && GuidOK(t.rod)));
-                Program.Save(PathFor("targets"), string.Join("\n", System.Linq.Enumerable.Select(all, t => t.source + " " + t.rod + " " + t.guid)));
-                Program.Save(PathFor("own"), string.Join("\n", System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(r.own ?? new PeerNetTarget[0], t => GuidOK(t.guid)), t => t.guid)));
+                var all = (r.targets ?? new PeerNetTarget[0]).Where(
+                    t => GuidOK(t.guid) && GuidOK(t.rod)).ToArray();
+                Program.Save(PathFor("targets"), string.Join("\n", all.Select(t => t.source + " " + t.rod + " " + t.guid)));
+                Program.Save(PathFor("own"), string.Join("\n", (r.own ?? new PeerNetTarget[0]).Where(t => GuidOK(t.guid)).Select(t => t.guid)));
                 // Read again because the mod may have written a new request during the PUT.
-                var pending2 = Read(PathFor("request")).Trim();
-                if (pending2.Length > 0 && pending2 != completed) {
+                var latestRequest = Read(PathFor("request")).Trim();
+                if (latestRequest.Length > 0 && latestRequest != completed) {
                     // Participation is checked again just before posting, so a request is never
                     // sent after sync was switched off.
                     if (!sharing || !Participation(game.PresenceDirectory)) {
-                        Complete(pending2, "联机已关闭，本次抄鱼已取消。");
+                        Complete(latestRequest, "联机已关闭，本次抄鱼已取消。");
                         continue;
                     }
-                    var p = pending2.Split(' ');
+                    var p = latestRequest.Split(' ');
                     long source;
                     if (p.Length != 4 || !long.TryParse(p[1], out source) || !GuidOK(p[2]) || !GuidOK(p[3])) {
                         throw new System.IO.InvalidDataException("抄鱼请求格式无效");
                     }
                     try {
-                        var raw2 = await Api.Request("/launcher/api/peer-net", "POST", Program.Json.Serialize(new { source, rod = p[2], guid = p[3] }), token, null, true);
-                        var receipt = Program.Json.Deserialize<PeerNetReceipt>(raw2);
-                        if (!Matches(receipt, r.uid, pending2)) {
+                        var receiptJson = await Api.Request("/launcher/api/peer-net", "POST", Program.Json.Serialize(new { source, rod = p[2], guid = p[3] }), token, null, true);
+                        var receipt = Program.Json.Deserialize<PeerNetReceipt>(receiptJson);
+                        if (!Matches(receipt, r.uid, latestRequest)) {
                             // A mismatch leaves the request pending, and a later event batch may
                             // still confirm it.
                             throw new System.IO.InvalidDataException("抄鱼回执身份不匹配，正在确认原请求");
                         }
                         Event(receipt, r.uid);
                         Program.Save(PathFor("removed"), string.Join("\n", removed));
-                        Complete(pending2, "抄鱼成功，已进入你的鱼护。");
+                        Complete(latestRequest, "抄鱼成功，已进入你的鱼护。");
                     } catch (System.Net.WebException ex) {
                         var response = ex.Response as System.Net.HttpWebResponse;
                         // Conflict and BadRequest are final, and the server's "error" field
@@ -172,8 +172,8 @@ internal sealed class PeerNetClient {
                         // another try.
                         if (response != null && (response.StatusCode == System.Net.HttpStatusCode.Conflict || response.StatusCode == System.Net.HttpStatusCode.BadRequest)) {
                             using (response) {
-                                using (var stream = new System.IO.StreamReader(response.GetResponseStream())) {
-                                    Complete(pending2, Program.Str(Program.Object(await stream.ReadToEndAsync()), "error"));
+                                using (var reader = new System.IO.StreamReader(response.GetResponseStream())) {
+                                    Complete(latestRequest, Program.Str(Program.Object(await reader.ReadToEndAsync()), "error"));
                                 }
                             }
                         } else {

@@ -40,7 +40,7 @@ internal sealed class PeerTransport : IDisposable
     internal int EffectiveHz { get { return rate.Hz; } }
     internal long LastSequence { get { return Interlocked.Read(ref sequence); } }
     internal string Mode { get; private set; } = "connecting"; internal string Phase { get; private set; } = "starting"; internal string LastFailure { get; private set; } = "";
-    internal PeerTransport(PresenceWire w, string value, string gameInstance, PeerSettings s) { wire = w; token = value; instance = gameInstance; settings = s; settings.Validate(); rate = new PeerRateController(settings.send_hz); }
+    internal PeerTransport(PresenceWire w, string token, string gameInstance, PeerSettings s) { wire = w; this.token = token; instance = gameInstance; settings = s; settings.Validate(); rate = new PeerRateController(settings.send_hz); }
     /// <summary>
     /// Reads a length-prefixed UTF-8 string. Lengths above max are rejected, and the throwing
     /// decoder rejects invalid byte sequences.
@@ -70,8 +70,7 @@ internal sealed class PeerTransport : IDisposable
     {
         try
         {
-            var serializer = Program.Json;
-            var reply = serializer.Deserialize<PeerTicketReply>(await Api.Request("/launcher/api/peer-ticket", "POST", Program.Json.Serialize(new { instance }), token, null, false));
+            var reply = Program.Json.Deserialize<PeerTicketReply>(await Api.Request("/launcher/api/peer-ticket", "POST", Program.Json.Serialize(new { instance }), token, null, false));
             var ticket = Convert.FromBase64String(reply.ticket); var key = Convert.FromBase64String(reply.key);
             // Out-of-range replies are rejected before any socket is opened. Renewal is scheduled
             // 15 seconds before expiry and never sooner than 5 seconds, so expires_in 60 renews at
@@ -160,14 +159,14 @@ internal sealed class PeerTransport : IDisposable
                 if (seq > (ulong)LastSequence) continue;
                 // Kind 4 with exactly 80 bytes is echoed back as kind 5 with the same sequence.
                 // This happens outside the lock.
-                if (data[4] == 4 && data.Length == 80) { Send(c, 5, seq, data.Skip(64).ToArray()); continue; }
+                if (data[4] == 4 && data.Length == 80) { Send(c, 5, seq, data.Skip(PeerDatagram.Header).ToArray()); continue; }
                 lock (gate)
                 {
                     if (c != channel) break;
                     if (data[4] == 2)
                     {
                         // Only unfragmented rosters are parsed: fragment count 1, index 0.
-                        if (BitConverter.ToUInt16(data, 42) == 1 && BitConverter.ToUInt16(data, 40) == 0) ReadRoster(c, data.Skip(64).ToArray(), seq);
+                        if (BitConverter.ToUInt16(data, 42) == 1 && BitConverter.ToUInt16(data, 40) == 0) ReadRoster(c, data.Skip(PeerDatagram.Header).ToArray(), seq);
                         continue;
                     }
                     if (data[4] != 3 || roster == null || latest == null || roster.scene != latest.scene) continue;
@@ -251,8 +250,7 @@ internal sealed class PeerTransport : IDisposable
             reliableRequest = request = PresenceWire.Request(Program.Json.Serialize(body), token, "/launcher/api/presence-v2");
         }
         byte[] raw = await request;
-        var codec = new PresenceWire();
-        var reply = codec.Decode(raw);
+        var reply = new PresenceWire().Decode(raw);
         lock (gate)
         {
             // Drops the reply if the scene or generation changed, or if a newer roster already

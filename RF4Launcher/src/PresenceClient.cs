@@ -16,7 +16,7 @@ internal sealed class PresenceClient {
     private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
     private static readonly string[] EmoteKeys = { "paid_bigfish", "paid_skunk", "paid_snag", "paid_escape", "paid_nap" };
     private static readonly string[] Phrases = { "大货！就这？", "空军也是军！", "收竿！是地球！", "鱼：下次一定", "等口，勿扰。" };
-    private static readonly Bitmap[] Cards = new Bitmap[5];
+    private static readonly Bitmap[] Cards = new Bitmap[EmoteKeys.Length];
     private readonly PeerSettings settings;
     private readonly PeerTransport transport;
     private readonly PresenceWire wire = new PresenceWire();
@@ -323,11 +323,10 @@ internal sealed class PresenceClient {
         if (!published) {
             return;
         }
-        JavaScriptSerializer json = Program.Json;
         PresenceState leaving = new PresenceState { instance = instance };
         leaving.seq = ++sequence;
         leaving.leave = true;
-        await PresenceWire.Request(json.Serialize(ToRequest(leaving, new PresenceKnown[0])), token, "/launcher/api/presence-v2");
+        await PresenceWire.Request(Program.Json.Serialize(ToRequest(leaving, new PresenceKnown[0])), token, "/launcher/api/presence-v2");
         published = false;
     }
 

@@ -96,7 +96,7 @@ sealed class PresenceWire
     internal static void Text(System.IO.BinaryWriter w, string s)
     {
         var b = Utf8.GetBytes(s ?? "");
-        if (b.Length > 65535) throw new System.IO.InvalidDataException();
+        if (b.Length > ushort.MaxValue) throw new System.IO.InvalidDataException();
         w.Write((ushort)b.Length); w.Write(b);
     }
     static float[] Vector(System.IO.BinaryReader r, int n)
@@ -198,21 +198,21 @@ sealed class PresenceWire
                 var seen = new HashSet<string>();
                 // Kind 3 indexes into the cached bones sorted by ordinal name, so both ends must
                 // sort the same way. A single byte index reaches at most 256 entries.
-                var dictionary = kind == 3 ? old.bones.OrderBy(b => b.name, StringComparer.Ordinal).ToArray() : null;
+                var sortedBones = kind == 3 ? old.bones.OrderBy(b => b.name, StringComparer.Ordinal).ToArray() : null;
                 for (var j = 0; j < count; j++)
                 {
                     PresenceBone b;
                     if (kind == 3)
                     {
                         var index = r.ReadByte();
-                        if (index >= dictionary.Length) throw new System.IO.InvalidDataException("骨骼索引越界");
+                        if (index >= sortedBones.Length) throw new System.IO.InvalidDataException("骨骼索引越界");
                         // Arrays are cloned so that patching does not change the cached bone,
                         // which must stay intact if decoding later fails.
                         b = new()
                         {
-                            name = dictionary[index].name,
-                            p = (float[])dictionary[index].p.Clone(),
-                            q = (float[])dictionary[index].q.Clone()
+                            name = sortedBones[index].name,
+                            p = (float[])sortedBones[index].p.Clone(),
+                            q = (float[])sortedBones[index].q.Clone()
                         };
                         var mask = r.ReadByte();
                         // Bits 0 to 2 select position x, y, z, and bits 3 to 6 select quaternion

@@ -99,8 +99,8 @@ sealed class ResumableGameStream
         string request = "GET /launcher/api/game-route HTTP/1.1\r\nHost: " + link.host + ":" + port +
                         "\r\nAuthorization: Bearer " + ticket + "\r\nConnection: Upgrade\r\nUpgrade: rf4-stream-v1\r\nX-RF4-Route: " + id +
                         "\r\nX-RF4-New: " + (fresh ? "1" : "0") + "\r\nX-RF4-Received: " + ReceiveOffset() + "\r\n\r\n";
-        byte[] out0 = System.Text.Encoding.ASCII.GetBytes(request);
-        await link.tls.WriteAsync(out0, 0, out0.Length).ConfigureAwait(false);
+        byte[] bytes = System.Text.Encoding.ASCII.GetBytes(request);
+        await link.tls.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
         var header = new System.Text.StringBuilder(); byte[] one = new byte[1]; uint tail = 0;
         // The header is read byte by byte so that no stream data after the blank line is consumed.
         // The header is capped at 4096 bytes.
@@ -143,7 +143,7 @@ sealed class ResumableGameStream
             int n; long ack;
             // Data is copied under the lock so that Collect cannot overwrite the slots while they
             // are being read.
-            lock (gate) { n = (int)Math.Min((long)Block, end - cursor); ack = received;
+            lock (gate) { n = (int)Math.Min(Block, end - cursor); ack = received;
                 // transmitted only grows. After a resume, resending from an earlier cursor does
                 // not lower it.
                 if (n > 0) { CopyRing(pending, cursor, msg, 21, n, false); transmitted = Math.Max(transmitted, cursor + n); } }
@@ -270,10 +270,10 @@ sealed class ResumableGameStream
         {
             System.Net.Sockets.NetworkStream local = game.GetStream();
             Task collect = Collect(local, life.Token), route = Transport(local, life.Token);
-            Task end = await Task.WhenAny(collect, route).ConfigureAwait(false);
+            Task ended = await Task.WhenAny(collect, route).ConfigureAwait(false);
             // When either side ends, both are cancelled and drained, then the first task's outcome
             // is rethrown.
-            life.Cancel(); game.Close(); await Task.WhenAll(Drain(collect), Drain(route)).ConfigureAwait(false); await end.ConfigureAwait(false);
+            life.Cancel(); game.Close(); await Task.WhenAll(Drain(collect), Drain(route)).ConfigureAwait(false); await ended.ConfigureAwait(false);
         }
     }
 }
