@@ -11,10 +11,10 @@ internal static class VoiceIconAssets {
     /// </summary>
     internal static float NameOffset(System.Drawing.Graphics g, string name) {
         const float maxWidth = 512 - 10;
-        using (var t = new System.Drawing.Font("Microsoft YaHei UI", 44, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Pixel)) {
-            var p = g.MeasureString(name, t, 4096, System.Drawing.StringFormat.GenericTypographic);
+        using (var font = new System.Drawing.Font("Microsoft YaHei UI", 44, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Pixel)) {
+            var size = g.MeasureString(name, font, 4096, System.Drawing.StringFormat.GenericTypographic);
             const float gapPixels = 44;
-            return (-Math.Min(maxWidth, p.Width) / 2 - gapPixels) / 512;
+            return (-Math.Min(maxWidth, size.Width) / 2 - gapPixels) / 512;
         }
     }
     /// <summary>

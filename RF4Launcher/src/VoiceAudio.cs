@@ -64,20 +64,20 @@ internal sealed class VoiceAudio:IVoiceAudio,IDisposable{
   for(var drained=0;drained<3;drained++){
    var i=cursor;var header=(Header)Marshal.PtrToStructure(headers[i],typeof(Header));
    if((header.flags&1)==0)break;
-   if(header.recorded==640){pcm=new Int16[320];Marshal.Copy(data[i],pcm,0,320);}
+   if(header.recorded==640){pcm=new Int16[VoiceCodec.Samples];Marshal.Copy(data[i],pcm,0,VoiceCodec.Samples);}
    Check(waveInAddBuffer(device,headers[i],Size));cursor=(cursor+1)%3;
   }
   return pcm;
  }
  public Boolean Play(Int16[] pcm){
-  if(input || pcm==null || pcm.Length!=320)throw new InvalidOperationException();
+  if(input || pcm==null || pcm.Length!=VoiceCodec.Samples)throw new InvalidOperationException();
   for(var check=0;check<3;check++){
    var i=(cursor+check)%3;
    var header=(Header)Marshal.PtrToStructure(headers[i],typeof(Header));
    // Reuses the first buffer the device no longer holds queued. Returning false means all three
    // are queued and this frame is not played.
    if((header.flags&16)==0){
-    Marshal.Copy(pcm,0,data[i],320);Check(waveOutWrite(device,headers[i],Size));cursor=(i+1)%3;return true;
+    Marshal.Copy(pcm,0,data[i],VoiceCodec.Samples);Check(waveOutWrite(device,headers[i],Size));cursor=(i+1)%3;return true;
    }
   }
   return false;

@@ -225,7 +225,7 @@ internal sealed class VoiceClient{
                         capture.Dispose();capture=null;inputRetry=now+5000;deviceError=true;Status(4,exception.Message);
                     }
                 }
-                // Evita que un exceso de paquetes antiguos bloquee la escucha indefinidamente.
+                // Keeps a backlog of old packets from blocking the listening loop indefinitely.
                 for(var produced=0;produced<3;produced++){
                     var packet=incoming.Take();
                     if(packet==null)break;

@@ -99,7 +99,7 @@ internal static class VoiceCodec{
                 distance+=axis*axis;
             }
             // Hearing range is 15 units, compared squared against 225.
-            if(distance>(Double)Range*Range)continue;
+            if(distance>Range*Range)continue;
             var pcm=Decode(b,o+24);
             if(!HasSpeech(pcm))continue;
             for(var j=0;j<Samples;j++)sum[j]+=pcm[j];
