@@ -247,8 +247,8 @@ static class ClientRepair {
     try{
       prepare(stage);
       // Each staged file must have the exact size and digest before anything under root moves. Its
-      // handle stays open with FileShare.Delete, so the file can still be moved, and the identity check after
-      // the moves can prove the installed file is this same verified file.
+      // handle stays open with FileShare.Delete, so the file can still be moved, and the identity
+      // check after the moves can prove the installed file is this same verified file.
       foreach(var f in files){NoLinks(stage,f.path);var guard=new FileStream(Safe(stage,f.path),FileMode.Open,FileAccess.Read,FileShare.Read|FileShare.Delete);guards.Add(f.path,guard);var expected=string.IsNullOrEmpty(f.sha256)?f.sha1:f.sha256;if(guard.Length!=f.size||FileDigestCache.Digest(guard,Safe(stage,f.path),!string.IsNullOrEmpty(f.sha256),false,t=>status("校验合成文件 · "+ResourceName(f)+" · "+t))!=expected)throw new InvalidDataException("修复文件校验失败："+f.path);}
       var detach=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       foreach(var f in files){

@@ -47,7 +47,8 @@ internal static class UpdateInstaller
         {
             var update = Updater.Verify(File.ReadAllText(record));
             int build = Convert.ToInt32(update["build"]);
-            // Builds at or below this launcher's own are ignored, so an old record never triggers a downgrade.
+            // Builds at or below this launcher's own are ignored, so an old record never triggers a
+            // downgrade.
             if (build <= Updater.Build) return false;
             string source = Path.Combine(Program.Data, "versions", build.ToString(), "RF4Launcher.exe");
             long size = Convert.ToInt64(update["size"]); string hash = Program.Str(update, "sha256");
